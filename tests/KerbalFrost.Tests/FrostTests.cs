@@ -1,4 +1,3 @@
-using System.Linq;
 using KerbalFrost.Example;
 using UnityEngine;
 using Xunit;
