@@ -66,8 +66,10 @@ namespace KerbalFrost
             get
             {
                 ResolveShaders();
+                // Unity's alpha-test shaders say Cutout in their names, KSP's own say Cutoff.
                 return _surfaceShader != null &&
-                       _surfaceShader.name.IndexOf("Cutout", StringComparison.OrdinalIgnoreCase) >= 0;
+                       (_surfaceShader.name.IndexOf("Cutout", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                        _surfaceShader.name.IndexOf("Cutoff", StringComparison.OrdinalIgnoreCase) >= 0);
             }
         }
 

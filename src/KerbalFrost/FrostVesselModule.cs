@@ -89,8 +89,8 @@ namespace KerbalFrost
                 }
                 evaluated = true;
 
-                // only a vessel landed on the home body
-                if (vessel.situation != Vessel.Situations.LANDED)
+                // only a vessel landed on the home body, or on the pad before its first launch
+                if (vessel.situation != Vessel.Situations.LANDED && vessel.situation != Vessel.Situations.PRELAUNCH)
                 {
                     return;
                 }
@@ -114,7 +114,8 @@ namespace KerbalFrost
                 bool ignitedNow = engineOn && !enginesWereRunning;
                 enginesWereRunning = engineOn;
 
-                if (ignitedNow || (!rebuilt && vessel.situation != Vessel.Situations.LANDED))
+                if (ignitedNow || (!rebuilt && vessel.situation != Vessel.Situations.LANDED
+                    && vessel.situation != Vessel.Situations.PRELAUNCH))
                 {
                     // Either thrust is up — or this vessel has left the ground some other way.
                     ShatterNow();

@@ -490,11 +490,7 @@ namespace KerbalFrost
                 vent = null;
                 ventMat = null;
             }
-            if (vaporSource != null)
-            {
-                vaporSource.Stop();
-                vaporSource = null;
-            }
+            // The idle sound plays on, and Tick fades it with the shell.
             SpawnShards();
             PlayShatterSound();
         }

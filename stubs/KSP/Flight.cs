@@ -89,6 +89,7 @@ public class Vessel : MonoBehaviour
     public enum Situations
     {
         LANDED,
+        PRELAUNCH,
         FLYING
     }
 

@@ -86,6 +86,7 @@ namespace UnityEngine
         {
             new Shader("Legacy Shaders/Transparent/Specular", "_MainTex", "_Color", "_SpecColor", "_Shininess"),
             new Shader("Legacy Shaders/Transparent/Cutout/Specular", "_MainTex", "_Color", "_SpecColor", "_Shininess", "_Cutoff"),
+            new Shader("KSP/Alpha/Cutoff Specular", "_MainTex", "_Color", "_SpecColor", "_Shininess", "_Cutoff"),
             new Shader("Legacy Shaders/Particles/Alpha Blended", "_MainTex", "_TintColor")
         };
 

@@ -6,9 +6,12 @@ namespace KerbalFrost.Tests
 {
     public class FrostTests : FlightTest
     {
-        [Fact]
-        public void LandedVessel_FrostsOnlyTheTanksThatPassEveryRule()
+        [Theory]
+        [InlineData(Vessel.Situations.LANDED)]
+        [InlineData(Vessel.Situations.PRELAUNCH)]   // on the pad before its first launch
+        public void LandedVessel_FrostsOnlyTheTanksThatPassEveryRule(Vessel.Situations situation)
         {
+            Vessel.situation = situation;
             SetCfg("maxHeight", "10");
             SetCfg("excludedParts", "kf_excluded");
             Part lox = Tank("kf.lox", 6f);
@@ -21,6 +24,7 @@ namespace KerbalFrost.Tests
             hidden.FindModelComponents<MeshFilter>()[0].gameObject.SetActive(false);
 
             FrostVesselModule frost = Launch();
+            Seconds(1f);
 
             Assert.Equal(1, frost.ShellCount);
             Assert.NotNull(Crust(lox));

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using KerbalFrost.Example;
 using UnityEngine;
 using Xunit;
@@ -73,6 +74,36 @@ namespace KerbalFrost.Tests
             Assert.NotSame(frost, translucent.mainTexture);
             Assert.Equal(0.35f + 0.65f * 0.5f, translucent.GetColor("_Color").a, 4);
             Assert.Equal(1.01f, cutout.GetFloat("_Cutoff"), 4);
+        }
+
+        [Fact]
+        public void FrostAssets_KspCutoffShellPunchesHolesInsteadOfFadingTheIce()
+        {
+            // A game without the translucent shaders: the shell falls back to KSP's alpha-test one.
+            Shader translucent = Shader.Find("Legacy Shaders/Transparent/Specular");
+            translucent.name = "missing";
+            try
+            {
+                ShadersResolved(false);
+                FrostAssets.InvalidateFrostTexture();
+                Material shell = FrostAssets.CreateShellMaterial();
+                Assert.Equal("KSP/Alpha/Cutoff Specular", shell.shader.name);
+
+                // Multiplied by iceOpacity under the alpha test, the ice would all but vanish.
+                byte[] alpha = ((Texture2D)shell.mainTexture).GetPixels32().Select(p => p.a).ToArray();
+                Assert.True(alpha.Max() > FrostSettings.IceOpacity * 255f + 1f);
+            }
+            finally
+            {
+                translucent.name = "Legacy Shaders/Transparent/Specular";
+                ShadersResolved(false);
+                FrostAssets.InvalidateFrostTexture();
+            }
+        }
+
+        private static void ShadersResolved(bool resolved)
+        {
+            typeof(FrostAssets).GetField("_shadersResolved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, resolved);
         }
 
         [Fact]
