@@ -142,10 +142,10 @@ namespace KerbalFrost
 
                 Vector3 meshSize = mf.sharedMesh.bounds.size;
                 Vector3 meshScale = mf.transform.lossyScale;
-                float e = meshSize.x * meshScale.x * meshSize.y * meshScale.y * meshSize.z * meshScale.z;
-                if (shellMesh == null || e > vfxBest)
+                float volume = meshSize.x * meshScale.x * meshSize.y * meshScale.y * meshSize.z * meshScale.z;
+                if (shellMesh == null || volume > vfxBest)
                 {
-                    vfxBest = e;
+                    vfxBest = volume;
                     shellMesh = soMf.sharedMesh;
                     // The vapor sits on the largest mesh in the part.
                     vfxAnchor = so.transform;
@@ -405,9 +405,9 @@ namespace KerbalFrost
             float sun = Vector3.Dot(toSun.normalized, up.normalized);
             // Dot = 1 sun overhead, 0 horizon, -1 directly away. Dark from a little below
             // the horizon, full day once the sun stands a little above it.
-            const float DawnOfDusk = 0.08f;
-            const float Wide = 0.25f;
-            return Mathf.Clamp01((sun + DawnOfDusk) / Wide);
+            const float DarkBelow = 0.08f;
+            const float TwilightWidth = 0.25f;
+            return Mathf.Clamp01((sun + DarkBelow) / TwilightWidth);
         }
 
         // Per-frame update. Returns false once the crust is gone.

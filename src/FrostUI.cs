@@ -169,7 +169,7 @@ namespace KerbalFrost
             Section("Audio");
             Plain("Cracking vol",  ref FrostSettings.IceCrackingVolume, 0f, 1f, "");
             Plain("Vapor idle vol", ref FrostSettings.VaporIdleVolume, 0f, 1f, "");
-            Plain("Crack length",    ref FrostSettings.ShatterClipWindow, RebuildDelay, 5f, "s");
+            Plain("Crack length",    ref FrostSettings.ShatterClipWindow, 0.3f, 5f, "s");
             Plain("Crack fade in", ref FrostSettings.ShatterFadeIn, 0f, 1f, "s");
             Plain("Crack fade out", ref FrostSettings.ShatterFadeOut, 0f, 3f, "s");
 

@@ -22,11 +22,11 @@ namespace KerbalFrost
         {
             if (source == null) return null;
 
-            int extent = DominantAxis(stackAxis);
+            int axis = DominantAxis(stackAxis);
 
             // The axis goes in the key too: a tank on another axis has different
             // UVs, and would otherwise reuse the old mesh.
-            long key = ((((long)source.GetInstanceID() << 2) | (uint)extent) << 24)
+            long key = ((((long)source.GetInstanceID() << 2) | (uint)axis) << 24)
                 ^ (long)ScaleKey(scale);
 
             if (Cache.TryGetValue(key, out Mesh cached) && cached != null) return cached;
@@ -208,25 +208,25 @@ namespace KerbalFrost
             for (int i = 0; i < u.Count; i++)
                 uv[i] = new Vector2(u[i] * repeats, v[i] * heightTile);
 
-            Mesh m2 = new Mesh();
-            m2.name = source.name + Suffix;
-            m2.SetVertices(verts);
-            if (hasN) m2.SetNormals(normals);
-            if (hasT) m2.SetTangents(tangents);
-            m2.uv = uv;
+            Mesh projected = new Mesh();
+            projected.name = source.name + Suffix;
+            projected.SetVertices(verts);
+            if (hasN) projected.SetNormals(normals);
+            if (hasT) projected.SetTangents(tangents);
+            projected.uv = uv;
 
-            m2.subMeshCount = sub;
+            projected.subMeshCount = sub;
             for (int m = 0; m < sub; m++)
-                m2.SetTriangles(tris[m], m);
+                projected.SetTriangles(tris[m], m);
 
-            m2.RecalculateBounds();
+            projected.RecalculateBounds();
 
             if (FrostSettings.Debug)
                 Debug.Log(LogTag + "projected '" + source.name + "': axis " + axis
                     + ", r=" + radius.ToString("0.00") + "m, " + repeats + " repeats, "
                     + (verts.Count - src.Length) + " seam verts added");
 
-            return m2;
+            return projected;
         }
     }
 }
