@@ -338,7 +338,7 @@ namespace KerbalFrost
             // Speckle scale: FrostSettings.GrainScale > 1 stretches the grain to
             // bigger patches.
             float s = 0.2f / Mathf.Max(0.15f, FrostSettings.GrainScale);
-            float span = 512f * s;
+            float span = size * s;
             float o12 = Origin(12.8f, 0f);
             float oSpan = Origin(span, 137f);
             float oFeather = Origin(span, 311f);
@@ -393,8 +393,7 @@ namespace KerbalFrost
                             a *= iceOpacity;
                         }
                     }
-                    Color pixel = new Color(lum, lum * 0.995f, lum * 0.985f, a);
-                    px[y * size + x] = pixel;
+                    px[y * size + x] = new Color(lum, lum * 0.995f, lum * 0.985f, a);
                 }
             }
 
@@ -503,8 +502,7 @@ namespace KerbalFrost
                                           * fade
                                           * Mathf.Lerp(0.65f, 1f, tf));
                     float shade = Mathf.Lerp(0.88f, 1f, lf * tf);
-                    Color32 px32 = new Color(shade, shade, shade, v);
-                    px[y * n + x] = px32;
+                    px[y * n + x] = new Color(shade, shade, shade, v);
                 }
             }
             tex.SetPixels32(px);

@@ -400,7 +400,7 @@ namespace KerbalFrost
                 return 1f;
             Vector3 at = part.transform.position;
             Vector3 toSun = (Vector3)(Planetarium.fetch.Sun.position - (Vector3d)at);
-            Vector3 up = (Vector3)FlightGlobals.getUpAxis((Vector3d)at);
+            Vector3 up = FlightGlobals.getUpAxis(at);
             if (toSun.sqrMagnitude < 1e-6f || up.sqrMagnitude < 1e-6f) return 1f;
             float sun = Vector3.Dot(toSun.normalized, up.normalized);
             // Dot = 1 sun overhead, 0 horizon, -1 directly away. Dark from a little below
@@ -685,18 +685,16 @@ namespace KerbalFrost
         {
             if (!FrostSettings.Debug || vfxAnchor == null) return;
             Vector3 scale = vfxAnchor.lossyScale;
-            float skew = Mathf.Max(new float[]
-            {
+            float skew = Mathf.Max(
                 Mathf.Abs(scale.x - scale.y),
                 Mathf.Abs(scale.y - scale.z),
-                Mathf.Abs(scale.x - scale.z)
-            });
+                Mathf.Abs(scale.x - scale.z));
             Vector3 down = WorldDown();
             Vector3 radial = Vector3.zero;
             Vessel vessel = part.vessel;
             if (vessel != null && vessel.mainBody != null)
             {
-                radial = -((Vector3)FlightGlobals.getUpAxis(vessel.mainBody, (Vector3d)part.transform.position)).normalized;
+                radial = -((Vector3)FlightGlobals.getUpAxis(vessel.mainBody, part.transform.position)).normalized;
             }
             Debug.Log(LogTag + part.partInfo.name + " anchorScale=" + scale.ToString("F4")
                 + (skew > 0.001f ? " NON-UNIFORM(" + skew.ToString("F4") + ")" : " uniform")
@@ -711,11 +709,11 @@ namespace KerbalFrost
         {
             Vessel v = part.vessel;
             if (v == null) return Vector3.down;
-            Vector3 ax = (Vector3)v.upAxis;
+            Vector3 ax = v.upAxis;
             if (ax.sqrMagnitude > 0.5f) return -ax.normalized;
             if (v.mainBody != null)
                 return -((Vector3)FlightGlobals.getUpAxis(
-                    v.mainBody, (Vector3d)part.transform.position)).normalized;
+                    v.mainBody, part.transform.position)).normalized;
             return Vector3.down;
         }
 

@@ -27,7 +27,7 @@ namespace KerbalFrost
             // The axis goes in the key too: a tank on another axis has different
             // UVs, and would otherwise reuse the old mesh.
             long key = ((((long)source.GetInstanceID() << 2) | (uint)axis) << 24)
-                ^ (long)ScaleKey(scale);
+                ^ ScaleKey(scale);
 
             if (Cache.TryGetValue(key, out Mesh cached) && cached != null) return cached;
 

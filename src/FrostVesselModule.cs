@@ -246,7 +246,7 @@ namespace KerbalFrost
             Vector3 up = vessel.upAxis;
             if (up.sqrMagnitude < 0.5f)
             {
-                up = (Vector3)FlightGlobals.getUpAxis(vessel.mainBody, vessel.transform.position);
+                up = FlightGlobals.getUpAxis(vessel.mainBody, vessel.transform.position);
             }
             up.Normalize();
 
@@ -309,7 +309,7 @@ namespace KerbalFrost
         {
             if (FrostSettings.Debug)
             {
-                UnityEngine.Debug.Log("[KerbalFrost] skipped " + p.partInfo.name + ": " + why);
+                UnityEngine.Debug.Log(LogTag + "skipped " + p.partInfo.name + ": " + why);
             }
         }
 
